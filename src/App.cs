@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.IO;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using BackupMonitor.My;
+
+namespace BackupMonitor
+{
+    /// <summary>
+    /// Entry point module: reads switches, reads config.ini, gathers today's ERR lines and inserts
+    /// one row into triggers.
+    /// </summary>
+    [StandardModule]
+    internal static class App
+    {
+        internal static int v_trigger;
+
+        internal static string v_equipment;
+
+        internal static string v_task;
+
+        internal static string v_log;
+
+        internal static string v_server;
+
+        [STAThread]
+        public static void Main()
+        {
+            // These prefixes are matched lowercased, so they must stay lowercase for the
+            // comparison to succeed.
+            string text = "/trigger=";
+            string text2 = "/equipment=";
+            string text3 = "/task=";
+            foreach (string text4 in MyProject.Application.CommandLineArgs)
+            {
+                if (text4.ToLower().StartsWith(text))
+                {
+                    // Reuses text to hold the value; a second /trigger= switch would then be
+                    // compared against that value, not the prefix.
+                    text = text4.Remove(0, text.Length);
+                    // A missing or non-numeric trigger leaves v_trigger at 0, which takes the
+                    // branch that stores the error text.
+                    int.TryParse(text, out v_trigger);
+                }
+                else if (text4.ToLower().StartsWith(text2))
+                {
+                    v_equipment = text4.Remove(0, text2.Length);
+                }
+                else if (text4.ToLower().StartsWith(text3))
+                {
+                    v_task = text4.Remove(0, text3.Length);
+                }
+            }
+            using (StreamReader streamReader = new StreamReader("config.ini"))
+            {
+                // Line counter starting at 1: line 2 of config.ini is the log folder, line 4 is
+                // the database server, other lines are ignored.
+                byte b = 1;
+                for (string text5 = streamReader.ReadLine(); text5 != null; text5 = streamReader.ReadLine())
+                {
+                    if (b == 2)
+                    {
+                        v_log = text5;
+                    }
+                    else if (b == 4)
+                    {
+                        v_server = text5;
+                    }
+                    // Checked arithmetic means a config file longer than 255 lines throws
+                    // OverflowException.
+                    b = checked((byte)(b + 1));
+                }
+            }
+            DirectoryInfo directoryInfo = new DirectoryInfo(v_log);
+            // Picks the most recently written "log *.txt" file, not the one whose name holds the
+            // latest date.
+            FileInfo fileInfo = directoryInfo.EnumerateFiles("log *.txt").OrderByDescending((FileInfo f) => f.LastWriteTime).FirstOrDefault();
+            // Strips "log " and ".txt" to leave the date, e.g. "log 2020-01-31.txt" gives
+            // "2020-01-31"; names shorter than 14 characters throw.
+            string text6 = fileInfo != null ? fileInfo.ToString().Remove(0, 4).ToString().Remove(10, 4) : null;
+            List<string> list = new List<string>();
+            // Error lines are read only when the newest log is dated today; otherwise the list
+            // stays empty.
+            if (Operators.CompareString(text6, DateAndTime.Now.ToString("yyyy-MM-dd"), false) == 0)
+            {
+                // FileShare.ReadWrite lets the file be read while the backup job still holds it
+                // open for writing.
+                FileStream stream = new FileStream(v_log + "\\log " + text6 + ".txt", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using (StreamReader streamReader2 = new StreamReader(stream))
+                {
+                    for (string text7 = streamReader2.ReadLine(); text7 != null; text7 = streamReader2.ReadLine())
+                    {
+                        // Only lines whose first space-separated token is exactly "ERR"
+                        // (case-sensitive) are kept.
+                        if (Operators.CompareString(text7.Split(new char[] { ' ' })[0], "ERR", false) == 0)
+                        {
+                            list.Add(text7);
+                        }
+                    }
+                }
+            }
+            SqlConnection sqlConnection = new SqlConnection();
+            sqlConnection.ConnectionString = "Data Source=" + v_server + "; Initial Catalog=dbBackupMonitor; User ID=monitor; PWD=YOUR_PASSWORD";
+            sqlConnection.Open();
+            SqlCommand sqlCommand = new SqlCommand();
+            // Trigger 1 stores an empty log text; every other trigger stores the collected error
+            // lines joined with ", ".
+            if (v_trigger == 1)
+            {
+                // The subquery yields NULL for idtask when the task does not belong to the given
+                // equipment.
+                sqlCommand.CommandText = "INSERT INTO triggers (type, idtask, text_log) VALUES (@type, (SELECT idtask FROM tasks WHERE idtask = @task AND idequipment = @equipment), '')";
+            }
+            else
+            {
+                sqlCommand.CommandText = "INSERT INTO triggers (type, idtask, text_log) VALUES (@type, (SELECT idtask FROM tasks WHERE idtask = @task AND idequipment = @equipment), @text_log)";
+                sqlCommand.Parameters.AddWithValue("@text_log", string.Join(", ", list.ToArray()));
+            }
+            sqlCommand.Parameters.AddWithValue("@type", v_trigger);
+            // Missing switches are sent as DBNull, so the subquery matches no row.
+            sqlCommand.Parameters.AddWithValue("@task", (object)v_task ?? DBNull.Value);
+            sqlCommand.Parameters.AddWithValue("@equipment", (object)v_equipment ?? DBNull.Value);
+            sqlCommand.CommandType = CommandType.Text;
+            sqlCommand.Connection = sqlConnection;
+            sqlCommand.ExecuteNonQuery();
+            sqlConnection.Close();
+        }
+    }
+}
