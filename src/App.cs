@@ -81,7 +81,7 @@ namespace BackupMonitor
             FileInfo fileInfo = directoryInfo.EnumerateFiles("log *.txt").OrderByDescending((FileInfo f) => f.LastWriteTime).FirstOrDefault();
             // Strips "log " and ".txt" to leave the date, e.g. "log 2020-01-31.txt" gives
             // "2020-01-31"; names shorter than 14 characters throw.
-            string text6 = fileInfo != null ? fileInfo.ToString().Remove(0, 4).ToString().Remove(10, 4) : null;
+            string text6 = fileInfo != null ? fileInfo.Name.Remove(0, 4).ToString().Remove(10, 4) : null;
             List<string> list = new List<string>();
             // Error lines are read only when the newest log is dated today; otherwise the list
             // stays empty.
