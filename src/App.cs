@@ -27,6 +27,10 @@ namespace BackupMonitor
 
         internal static string v_server;
 
+        internal static string v_user;
+
+        internal static string v_password;
+
         [STAThread]
         public static void Main()
         {
@@ -58,7 +62,8 @@ namespace BackupMonitor
             using (StreamReader streamReader = new StreamReader("config.ini"))
             {
                 // Line counter starting at 1: line 2 of config.ini is the log folder, line 4 is
-                // the database server, other lines are ignored.
+                // the database server, lines 6 and 8 are the database user and password, other
+                // lines are ignored.
                 byte b = 1;
                 for (string text5 = streamReader.ReadLine(); text5 != null; text5 = streamReader.ReadLine())
                 {
@@ -69,6 +74,14 @@ namespace BackupMonitor
                     else if (b == 4)
                     {
                         v_server = text5;
+                    }
+                    else if (b == 6)
+                    {
+                        v_user = text5;
+                    }
+                    else if (b == 8)
+                    {
+                        v_password = text5;
                     }
                     // Checked arithmetic means a config file longer than 255 lines throws
                     // OverflowException.
@@ -104,7 +117,7 @@ namespace BackupMonitor
                 }
             }
             SqlConnection sqlConnection = new SqlConnection();
-            sqlConnection.ConnectionString = "Data Source=" + v_server + "; Initial Catalog=dbBackupMonitor; User ID=monitor; PWD=YOUR_PASSWORD";
+            sqlConnection.ConnectionString = "Data Source=" + v_server + "; Initial Catalog=dbBackupMonitor; User ID=" + v_user + "; PWD=" + v_password;
             sqlConnection.Open();
             SqlCommand sqlCommand = new SqlCommand();
             // Trigger 1 stores an empty log text; every other trigger stores the collected error

@@ -23,7 +23,7 @@ namespace BackupMonitor.Tests
             server = TdsServer.Start(database, 0);
             connectionString = "Data Source=" + database;
             string logs = Directory.CreateDirectory(Path.Combine(folder, "logs")).FullName;
-            File.WriteAllLines(Path.Combine(folder, "config.ini"), new[] { "Log folder:", logs, "SQL Server:", "127.0.0.1," + ((IPEndPoint)server.LocalEndpoint).Port });
+            File.WriteAllLines(Path.Combine(folder, "config.ini"), new[] { "Log folder:", logs, "SQL Server:", "127.0.0.1," + ((IPEndPoint)server.LocalEndpoint).Port, "User ID:", "monitor", "Password:", "YOUR_PASSWORD" });
             using (SqliteConnection connection = new SqliteConnection(connectionString))
             {
                 connection.Open();
