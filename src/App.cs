@@ -116,31 +116,35 @@ namespace BackupMonitor
                     }
                 }
             }
-            SqlConnection sqlConnection = new SqlConnection();
-            sqlConnection.ConnectionString = "Data Source=" + v_server + "; Initial Catalog=dbBackupMonitor; User ID=" + v_user + "; PWD=" + v_password;
-            sqlConnection.Open();
-            SqlCommand sqlCommand = new SqlCommand();
-            // Trigger 1 stores an empty log text; every other trigger stores the collected error
-            // lines joined with ", ".
-            if (v_trigger == 1)
+            using (SqlConnection sqlConnection = new SqlConnection())
             {
-                // The subquery yields NULL for idtask when the task does not belong to the given
-                // equipment.
-                sqlCommand.CommandText = "INSERT INTO triggers (type, idtask, text_log) VALUES (@type, (SELECT idtask FROM tasks WHERE idtask = @task AND idequipment = @equipment), '')";
+                sqlConnection.ConnectionString = "Data Source=" + v_server + "; Initial Catalog=dbBackupMonitor; User ID=" + v_user + "; PWD=" + v_password;
+                sqlConnection.Open();
+                using (SqlCommand sqlCommand = new SqlCommand())
+                {
+                    // Trigger 1 stores an empty log text; every other trigger stores the collected error
+                    // lines joined with ", ".
+                    if (v_trigger == 1)
+                    {
+                        // The subquery yields NULL for idtask when the task does not belong to the given
+                        // equipment.
+                        sqlCommand.CommandText = "INSERT INTO triggers (type, idtask, text_log) VALUES (@type, (SELECT idtask FROM tasks WHERE idtask = @task AND idequipment = @equipment), '')";
+                    }
+                    else
+                    {
+                        sqlCommand.CommandText = "INSERT INTO triggers (type, idtask, text_log) VALUES (@type, (SELECT idtask FROM tasks WHERE idtask = @task AND idequipment = @equipment), @text_log)";
+                        sqlCommand.Parameters.AddWithValue("@text_log", string.Join(", ", list.ToArray()));
+                    }
+                    sqlCommand.Parameters.AddWithValue("@type", v_trigger);
+                    // Missing switches are sent as DBNull, so the subquery matches no row.
+                    sqlCommand.Parameters.AddWithValue("@task", (object)v_task ?? DBNull.Value);
+                    sqlCommand.Parameters.AddWithValue("@equipment", (object)v_equipment ?? DBNull.Value);
+                    sqlCommand.CommandType = CommandType.Text;
+                    sqlCommand.Connection = sqlConnection;
+                    sqlCommand.ExecuteNonQuery();
+                }
+                sqlConnection.Close();
             }
-            else
-            {
-                sqlCommand.CommandText = "INSERT INTO triggers (type, idtask, text_log) VALUES (@type, (SELECT idtask FROM tasks WHERE idtask = @task AND idequipment = @equipment), @text_log)";
-                sqlCommand.Parameters.AddWithValue("@text_log", string.Join(", ", list.ToArray()));
-            }
-            sqlCommand.Parameters.AddWithValue("@type", v_trigger);
-            // Missing switches are sent as DBNull, so the subquery matches no row.
-            sqlCommand.Parameters.AddWithValue("@task", (object)v_task ?? DBNull.Value);
-            sqlCommand.Parameters.AddWithValue("@equipment", (object)v_equipment ?? DBNull.Value);
-            sqlCommand.CommandType = CommandType.Text;
-            sqlCommand.Connection = sqlConnection;
-            sqlCommand.ExecuteNonQuery();
-            sqlConnection.Close();
         }
     }
 }
