@@ -36,27 +36,27 @@ namespace BackupMonitor
         {
             // These prefixes are matched lowercased, so they must stay lowercase for the
             // comparison to succeed.
-            string text = "/trigger=";
-            string text2 = "/equipment=";
-            string text3 = "/task=";
-            foreach (string text4 in MyProject.Application.CommandLineArgs)
+            string triggerSwitch = "/trigger=";
+            string equipmentSwitch = "/equipment=";
+            string taskSwitch = "/task=";
+            foreach (string arg in MyProject.Application.CommandLineArgs)
             {
-                if (text4.ToLower().StartsWith(text))
+                if (arg.ToLower().StartsWith(triggerSwitch))
                 {
-                    // Reuses text to hold the value; a second /trigger= switch would then be
+                    // Reuses triggerSwitch to hold the value; a second /trigger= switch would then be
                     // compared against that value, not the prefix.
-                    text = text4.Remove(0, text.Length);
+                    triggerSwitch = arg.Remove(0, triggerSwitch.Length);
                     // A missing or non-numeric trigger leaves v_trigger at 0, which takes the
                     // branch that stores the error text.
-                    int.TryParse(text, out v_trigger);
+                    int.TryParse(triggerSwitch, out v_trigger);
                 }
-                else if (text4.ToLower().StartsWith(text2))
+                else if (arg.ToLower().StartsWith(equipmentSwitch))
                 {
-                    v_equipment = text4.Remove(0, text2.Length);
+                    v_equipment = arg.Remove(0, equipmentSwitch.Length);
                 }
-                else if (text4.ToLower().StartsWith(text3))
+                else if (arg.ToLower().StartsWith(taskSwitch))
                 {
-                    v_task = text4.Remove(0, text3.Length);
+                    v_task = arg.Remove(0, taskSwitch.Length);
                 }
             }
             using (StreamReader streamReader = new StreamReader("config.ini"))
@@ -64,28 +64,28 @@ namespace BackupMonitor
                 // Line counter starting at 1: line 2 of config.ini is the log folder, line 4 is
                 // the database server, lines 6 and 8 are the database user and password, other
                 // lines are ignored.
-                byte b = 1;
-                for (string text5 = streamReader.ReadLine(); text5 != null; text5 = streamReader.ReadLine())
+                byte lineNumber = 1;
+                for (string line = streamReader.ReadLine(); line != null; line = streamReader.ReadLine())
                 {
-                    if (b == 2)
+                    if (lineNumber == 2)
                     {
-                        v_log = text5;
+                        v_log = line;
                     }
-                    else if (b == 4)
+                    else if (lineNumber == 4)
                     {
-                        v_server = text5;
+                        v_server = line;
                     }
-                    else if (b == 6)
+                    else if (lineNumber == 6)
                     {
-                        v_user = text5;
+                        v_user = line;
                     }
-                    else if (b == 8)
+                    else if (lineNumber == 8)
                     {
-                        v_password = text5;
+                        v_password = line;
                     }
                     // Checked arithmetic means a config file longer than 255 lines throws
                     // OverflowException.
-                    b = checked((byte)(b + 1));
+                    lineNumber = checked((byte)(lineNumber + 1));
                 }
             }
             DirectoryInfo directoryInfo = new DirectoryInfo(v_log);
@@ -94,24 +94,24 @@ namespace BackupMonitor
             FileInfo fileInfo = directoryInfo.EnumerateFiles("log *.txt").OrderByDescending((FileInfo f) => f.LastWriteTime).FirstOrDefault();
             // Strips "log " and ".txt" to leave the date, e.g. "log 2020-01-31.txt" gives
             // "2020-01-31"; names shorter than 14 characters throw.
-            string text6 = fileInfo != null ? fileInfo.Name.Remove(0, 4).ToString().Remove(10, 4) : null;
-            List<string> list = new List<string>();
+            string logDate = fileInfo != null ? fileInfo.Name.Remove(0, 4).ToString().Remove(10, 4) : null;
+            List<string> errorLines = new List<string>();
             // Error lines are read only when the newest log is dated today; otherwise the list
             // stays empty.
-            if (Operators.CompareString(text6, DateAndTime.Now.ToString("yyyy-MM-dd"), false) == 0)
+            if (Operators.CompareString(logDate, DateAndTime.Now.ToString("yyyy-MM-dd"), false) == 0)
             {
                 // FileShare.ReadWrite lets the file be read while the backup job still holds it
                 // open for writing.
-                FileStream stream = new FileStream(v_log + "\\log " + text6 + ".txt", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                using (StreamReader streamReader2 = new StreamReader(stream))
+                FileStream stream = new FileStream(v_log + "\\log " + logDate + ".txt", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using (StreamReader logReader = new StreamReader(stream))
                 {
-                    for (string text7 = streamReader2.ReadLine(); text7 != null; text7 = streamReader2.ReadLine())
+                    for (string logLine = logReader.ReadLine(); logLine != null; logLine = logReader.ReadLine())
                     {
                         // Only lines whose first space-separated token is exactly "ERR"
                         // (case-sensitive) are kept.
-                        if (Operators.CompareString(text7.Split(new char[] { ' ' })[0], "ERR", false) == 0)
+                        if (Operators.CompareString(logLine.Split(new char[] { ' ' })[0], "ERR", false) == 0)
                         {
-                            list.Add(text7);
+                            errorLines.Add(logLine);
                         }
                     }
                 }
@@ -133,7 +133,7 @@ namespace BackupMonitor
                     else
                     {
                         sqlCommand.CommandText = "INSERT INTO triggers (type, idtask, text_log) VALUES (@type, (SELECT idtask FROM tasks WHERE idtask = @task AND idequipment = @equipment), @text_log)";
-                        sqlCommand.Parameters.AddWithValue("@text_log", string.Join(", ", list.ToArray()));
+                        sqlCommand.Parameters.AddWithValue("@text_log", string.Join(", ", errorLines.ToArray()));
                     }
                     sqlCommand.Parameters.AddWithValue("@type", v_trigger);
                     // Missing switches are sent as DBNull, so the subquery matches no row.
