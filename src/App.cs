@@ -94,7 +94,7 @@ namespace BackupMonitor
             FileInfo fileInfo = directoryInfo.EnumerateFiles("log *.txt").OrderByDescending((FileInfo f) => f.LastWriteTime).FirstOrDefault();
             // Strips "log " and ".txt" to leave the date, e.g. "log 2020-01-31.txt" gives
             // "2020-01-31"; names shorter than 14 characters throw.
-            string logDate = fileInfo != null ? fileInfo.Name.Remove(0, 4).ToString().Remove(10, 4) : null;
+            string logDate = fileInfo != null ? fileInfo.Name.Remove(0, 4).Remove(10, 4) : null;
             List<string> errorLines = new List<string>();
             // Error lines are read only when the newest log is dated today; otherwise the list
             // stays empty.
