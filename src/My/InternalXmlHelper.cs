@@ -100,8 +100,7 @@ namespace BackupMonitor.My
                             // The question is whether it is part of the walk-back-scope prefix definitions that needs be removed.
                             if (inScopePrefixes != null && inScopeNs != null)
                             {
-                                int loopTo = inScopePrefixes.Length - 1;
-                                for (int i = 0; i <= loopTo; i++)
+                                for (int i = 0; i < inScopePrefixes.Length; i++)
                                 {
                                     string scopePrefix = inScopePrefixes[i];
                                     XNamespace scopeNs = inScopeNs[i];
@@ -129,8 +128,7 @@ namespace BackupMonitor.My
                                 // same way so each declaration is hoisted only once.
                                 if (attributes != null)
                                 {
-                                    int loopTo1 = attributes.Count - 1;
-                                    for (int i = 0; i <= loopTo1; i++)
+                                    for (int i = 0; i < attributes.Count; i++)
                                     {
                                         XAttribute thatA = attributes[i];
                                         string thatName = thatA.Name.LocalName;
